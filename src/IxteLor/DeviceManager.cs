@@ -17,6 +17,8 @@ namespace IxteLor
     /// </summary>
     class DeviceManager
     {
+        public const int WM_DEVICECHANGE = 0x0219;
+
         MainWindow _mainWindow;
 
         /// <summary>
@@ -163,10 +165,10 @@ namespace IxteLor
                 Alrinor.S2.TS.BusinessLogic.Camera newCamera = new Alrinor.S2.TS.BusinessLogic.Camera(theCameraAccess, true);
 
                 // make sure USBSpeed is 2
-                Alrinor.S2.TS.BusinessLogic.CameraSettings camSetting = newCamera.CamSettings;
-                Alrinor.S2.TS.BusinessLogic.USBSpeed usbSpeed = camSetting.USBSpeed;
-                // Any USBSpeed other than the enum's default value is refused.
-                if (usbSpeed != default(Alrinor.S2.TS.BusinessLogic.USBSpeed))
+                Alrinor.S2.TS.BusinessLogic.CamSettings camSetting = newCamera.CamSettings;
+                byte usbSpeed = camSetting.USBSpeed;
+                // Any USBSpeed other than 0 is refused.
+                if (usbSpeed != default(byte))
                 {
                     // The new Camera is dropped here, and any camera already connected stays
                     // connected.
@@ -198,7 +200,7 @@ namespace IxteLor
                 AgCLRTE settingsDictionary = new AgCLRTE();
                 settingsDictionary.setAsTable();
 
-                Alrinor.S2.TS.BusinessLogic.CameraSettings camSetting = _connectedCamera.CamSettings;
+                Alrinor.S2.TS.BusinessLogic.CamSettings camSetting = _connectedCamera.CamSettings;
 
                 return settingsDictionary;
             }

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.ComponentModel;
 using System.Reflection;
-using Alrinor.S2.TS.LibAcl;
-
-using AclClient;
 
 namespace Alrinor.S2.TS.BusinessLogic
 {
