@@ -316,7 +316,7 @@ public class AgCLRSocketServer
 
     /// <summary>
     /// Takes one top-level object or array off the front of what was received, or, for input that
-    /// starts otherwise, everything up to the next '{'.
+    /// starts otherwise or breaks off before another object begins, everything up to that '{'.
     /// </summary>
     private string NextMessage()
     {
@@ -331,6 +331,7 @@ public class AgCLRSocketServer
         {
             int depth = 0;
             bool inString = false;
+            char previous = ' ';
             for (int i = start; i < text.Length && end < 0; i++)
             {
                 char c = text[i];
@@ -340,13 +341,18 @@ public class AgCLRSocketServer
                         i++;
                     else if (c == '"')
                         inString = false;
+                    continue;
                 }
-                else if (c == '"')
+                if (c == '"')
                     inString = true;
+                else if ((c == '{' || c == '[') && depth > 0 && ":,[".IndexOf(previous) < 0)
+                    end = i; // an object or array where none may stand: the message before it is broken
                 else if (c == '{' || c == '[')
                     depth++;
                 else if ((c == '}' || c == ']') && --depth == 0)
                     end = i + 1;
+                if (!char.IsWhiteSpace(c))
+                    previous = c;
             }
             if (end < 0)
                 return null;

@@ -184,11 +184,11 @@ namespace IxteLor.Tests
                 tether.Send("{\"messageId\": 1, \"messageType\": \"getDeviceInfo\"}{\"messageId\": 2, \"messageType\": \"downloadThumbnail\"}"
                     + "{\"messageId\": 3, \"messageType\": \"getCaptureInfo\"}{\"messageId\": 4, \"messageType\": \"startDownload\"}"
                     + "{\"messageId\": 5, \"messageType\": \"noSuchType\"}not json{\"messageId\": 6}{\"messageType\": \"listDevices\"}"
-                    + "[7, \"listDevices\"]{\"messageId\": 8, \"messageType\": listDevices}");
+                    + "[7, \"listDevices\"]{\"messageId\": 8, \"messageType\": listDevices}{\"messageId\": 9, \"messageType\": \"listDevices\"");
 
-                JArray reply = tether.Request(9, "listDevices");
+                JArray reply = tether.Request(10, "listDevices");
 
-                Assert.Equal(9, Id(reply));
+                Assert.Equal(10, Id(reply));
                 Assert.Equal("ok", Type(reply));
             }
         }
