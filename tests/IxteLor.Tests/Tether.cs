@@ -15,7 +15,7 @@ using Xunit;
 namespace IxteLor.Tests
 {
     /// <summary>
-    /// A folder of stand-in cameras, and MainWindow running its own message loop with a client
+    /// A folder of stand-in cameras, and MainWindow on the tests' UI thread with a client
     /// connected to it on 127.0.0.1:60000. Dispose closes the port again.
     /// </summary>
     public sealed class Tether : IDisposable

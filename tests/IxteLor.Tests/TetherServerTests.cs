@@ -94,7 +94,7 @@ namespace IxteLor.Tests
                 Assert.Equal((int)AlrinorTetherError.cameraIdNotFound, (int)Data(unknown)["error_code"]);
                 Assert.Equal("error", Type(slow));
                 Assert.Equal((int)AlrinorTetherError.usbSpeedTooLow, (int)Data(slow)["error_code"]);
-                Assert.NotEqual(AlrinorTetherError.cameraIdNotFound, AlrinorTetherError.usbSpeedTooLow);
+                Assert.NotEqual((int)Data(unknown)["error_code"], (int)Data(slow)["error_code"]);
                 Assert.Equal(5, Id(connected));
                 Assert.Equal("ok", Type(connected));
                 Assert.Equal(JTokenType.Null, Data(connected).Type);
