@@ -99,8 +99,8 @@ namespace AlrinorTetherServer
 
         /// <summary>
         /// Also called from System.Timers pool threads (heartbeat, settings), so writes can come
-        /// from more than one thread. With no client, or once a write has failed, the message is
-        /// dropped silently; only the constructor sets IsSocketInvalid back to false.
+        /// from more than one thread. With no client, or once a write or read has failed for the
+        /// current client, the message is dropped silently until the next client is accepted.
         /// </summary>
         public void SendMessageToClient(int messageId, String messageType, AgCLRTE messageData)
         {
@@ -170,8 +170,8 @@ namespace AlrinorTetherServer
                         // handle messages from the client
                         String jsonData = null;
                         // A result above 0 means a message was read, 0 means nothing was
-                        // available, and below 0 marks the socket invalid, which stops all further
-                        // sends.
+                        // available, and below 0 marks the socket invalid, which stops sends until
+                        // the next client is accepted.
                         int result = SocketServer.readJSONData(out jsonData);
                         if (result > 0)
                         {
@@ -219,6 +219,7 @@ namespace AlrinorTetherServer
                 {
                     // wait for next connection
                     SocketServer.waitForIndefiniteConnection();
+                    IsSocketInvalid = false;
                 }
             }
             catch (Exception ex)

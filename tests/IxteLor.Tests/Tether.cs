@@ -89,13 +89,23 @@ namespace IxteLor.Tests
                 Window = new MainWindow();
                 Window.Show();
             }));
+            Connect();
+            return this;
+        }
+
+        /// <summary>
+        /// Connects a new client, closing the one before it.
+        /// </summary>
+        public void Connect()
+        {
+            if (client != null)
+                client.Close();
             client = new TcpClient("127.0.0.1", 60000);
             client.ReceiveTimeout = 6000;
             for (int i = 0; i < 100 && !SocketServer().hasClients(); i++)
                 Thread.Sleep(50);
             reader = new JsonTextReader(new StreamReader(client.GetStream(), Encoding.UTF8));
             reader.SupportMultipleContent = true;
-            return this;
         }
 
         public void Send(string text)

@@ -55,6 +55,20 @@ namespace IxteLor.Tests
         }
 
         [Fact]
+        public void NextClientIsAnsweredAfterTheFirstHasLeft()
+        {
+            using (Tether tether = new Tether().Start())
+            {
+                JArray first = tether.Request(1, "listDevices");
+                tether.Connect();
+                JArray second = tether.Request(2, "listDevices");
+
+                Assert.Equal(new object[] { 1, "ok" }, new object[] { Id(first), Type(first) });
+                Assert.Equal(new object[] { 2, "ok" }, new object[] { Id(second), Type(second) });
+            }
+        }
+
+        [Fact]
         public void ListDevicesNumbersTheAlrinorCamerasWithTheirNames()
         {
             using (Tether tether = new Tether())
