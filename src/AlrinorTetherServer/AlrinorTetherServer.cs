@@ -26,6 +26,7 @@ namespace AlrinorTetherServer
         protected int MessageCheckFrequency;
         protected HandleTetherMessageDelegate MessageHandler;
         protected Timer MessageTimer;
+        protected readonly object SendLock = new object();
 
 
         /// <summary>
@@ -98,9 +99,10 @@ namespace AlrinorTetherServer
         }
 
         /// <summary>
-        /// Also called from System.Timers pool threads (heartbeat, settings), so writes can come
-        /// from more than one thread. With no client, or once a write or read has failed for the
-        /// current client, the message is dropped silently until the next client is accepted.
+        /// Also called from System.Timers pool threads (heartbeat, settings), so the check and the
+        /// write are made under SendLock, one message at a time. With no client, or once a write
+        /// or read has failed for the current client, the message is dropped silently until the
+        /// next client is accepted.
         /// </summary>
         public void SendMessageToClient(int messageId, String messageType, AgCLRTE messageData)
         {
@@ -121,18 +123,21 @@ namespace AlrinorTetherServer
             // The array order is fixed as id, type, data.
             messageDataTable.setAsArray(new AgCLRTEEnumerable(elem1, elem2, elem3));
 
-            // make sure that a connected client exists and that the communications socket is valid
-            if (SocketServer.hasClients() && (IsSocketInvalid == false))
+            lock (SendLock)
             {
-                // send the JSON message to the connected client
-                String jsonData = messageDataTable.toJSON();
-                Byte[] bytes = Encoding.UTF8.GetBytes(jsonData);
-                // writeData returns an int, which is read as a AlrinorTetherError code.
-                IxteLor.AlrinorTetherError resp = (IxteLor.AlrinorTetherError) SocketServer.writeData(bytes, bytes.Length);
-                if (resp != IxteLor.AlrinorTetherError.SUCCESS)
+                // make sure that a connected client exists and that the communications socket is valid
+                if (SocketServer.hasClients() && (IsSocketInvalid == false))
                 {
-                    // not handling errors yet...
-                    IsSocketInvalid = true;
+                    // send the JSON message to the connected client
+                    String jsonData = messageDataTable.toJSON();
+                    Byte[] bytes = Encoding.UTF8.GetBytes(jsonData);
+                    // writeData returns an int, which is read as a AlrinorTetherError code.
+                    IxteLor.AlrinorTetherError resp = (IxteLor.AlrinorTetherError) SocketServer.writeData(bytes, bytes.Length);
+                    if (resp != IxteLor.AlrinorTetherError.SUCCESS)
+                    {
+                        // not handling errors yet...
+                        IsSocketInvalid = true;
+                    }
                 }
             }
         }

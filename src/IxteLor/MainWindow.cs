@@ -139,8 +139,16 @@ namespace IxteLor
             }
             else if (messageType == "getCameraSettings")
             {
+                // With no connected camera, the client gets error code -1, as for doCapture.
                 AgCLRTE cameraSettings = getCameraSettings();
-                _tetherServer.SendMessageToClient(messageId, "ok", cameraSettings);
+                if (cameraSettings != null)
+                {
+                    _tetherServer.SendMessageToClient(messageId, "ok", cameraSettings);
+                }
+                else
+                {
+                    SendErrorMessage(messageId, -1);
+                }
             }
             else if (messageType == "downloadThumbnail")
             {
@@ -273,15 +281,22 @@ namespace IxteLor
         }
 
         /// <summary>
-        /// Requires a connected camera. Numeric settings are sent as doubles, while aperture is
-        /// passed as it is.
+        /// Returns null when no camera is connected. Numeric settings are sent as doubles, while
+        /// aperture is passed as it is.
         /// </summary>
         private AgCLRTE getCameraSettings()
         {
             AgCLRTE returnValue = new AgCLRTE();
             returnValue.setAsTable();
 
-            CamSettings settings = _connectedCamera.CamSettings;
+            // Read once: the settings timer calls this on a pool thread while a disconnect may
+            // clear the field.
+            Camera camera = _connectedCamera;
+            if (camera == null)
+            {
+                return null;
+            }
+            CamSettings settings = camera.CamSettings;
 
             returnValue.setValueForKey("batteryLevel", new AgCLRTE((double)settings.BatteryBodyStatus));
             returnValue.setValueForKey("exposureMode", new AgCLRTE((double)settings.ExposureMode));
@@ -302,14 +317,18 @@ namespace IxteLor
         }
 
         /// <summary>
-        /// Runs on a pool thread. Stopping the timer after the send makes one message per burst of
-        /// changes.
+        /// Runs on a pool thread. Stopping the timer before the settings are read makes one message
+        /// per burst of changes, and a change arriving during the read or send starts it again.
+        /// Nothing is sent once the camera has been disconnected.
         /// </summary>
         private void OnCameraSettingsTimer(Object source, System.Timers.ElapsedEventArgs e)
         {
-            AgCLRTE messageDataTE = getCameraSettings();
-            _tetherServer.SendMessageToClient(0, "cameraSettingsChanged", messageDataTE);
             _cameraSettingsTimer.Stop();
+            AgCLRTE messageDataTE = getCameraSettings();
+            if (messageDataTE != null)
+            {
+                _tetherServer.SendMessageToClient(0, "cameraSettingsChanged", messageDataTE);
+            }
         }
 
         private void OnHeartbeatTimer(Object source, System.Timers.ElapsedEventArgs e)

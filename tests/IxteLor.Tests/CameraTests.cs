@@ -124,6 +124,42 @@ namespace IxteLor.Tests
         }
 
         [Fact]
+        public void SettingChangesAreSentAndRawChangesKeepApertureAndShutter()
+        {
+            byte[] block = Block(0x01, 2, 0x47, 4);
+            BitConverter.GetBytes((short)1280).CopyTo(block, 0x48);
+            BitConverter.GetBytes((short)1792).CopyTo(block, 0x4A);
+            int sent = 0;
+            CamSettings settings = new CamSettings(block, () => sent++);
+
+            settings.FlashCompensation = 3;
+            Assert.Equal(1, sent);
+            Assert.Equal(2, settings.DriveMode);
+            Assert.True(settings.BulbSelftimerMode);
+            settings.ChangeRawSettings(Block());
+
+            Assert.Equal(1280, settings.Aperture);
+            Assert.Equal(1792, settings.ShutterTime);
+            new CamSettings(Block()).ChangeRawSettings(Block());
+        }
+
+        [Fact]
+        public void LensUpdateWithAnUnknownApertureCodeGoesOn()
+        {
+            byte[] known = new byte[100];
+            BitConverter.GetBytes((short)1280).CopyTo(known, 70);
+            byte[] unknown = new byte[100];
+            BitConverter.GetBytes((short)1).CopyTo(unknown, 70);
+            unknown[72] = 9;
+            LensParameters lens = new LensParameters(known);
+
+            lens.UpdateSettings(unknown);
+
+            Assert.Equal(0, lens.CloseApertureValue);
+            Assert.Equal(9, lens.ApertureSteps);
+        }
+
+        [Fact]
         public void FolderSettingsPadsThePictureNumberToFiveDigits()
         {
             FolderSettings folder = new FolderSettings();

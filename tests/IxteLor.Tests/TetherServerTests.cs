@@ -144,10 +144,12 @@ namespace IxteLor.Tests
                 BitConverter.GetBytes((short)1792).CopyTo(block, 0x4A);
                 tether.Attach(S2, block);
                 tether.Start();
+                JArray noCamera = tether.Request(3, "getCameraSettings");
                 tether.Request(1, "connectDevice", "{\"device_id\": \"" + S2 + "\"}");
 
                 JArray reply = tether.Request(2, "getCameraSettings");
 
+                Assert.Equal(new object[] { 3, "error", -1 }, new object[] { Id(noCamera), Type(noCamera), (int)Data(noCamera)["error_code"] });
                 JToken settings = Data(reply);
                 Assert.Equal("ok", Type(reply));
                 Assert.Equal(14, ((JObject)settings).Count);

@@ -369,9 +369,10 @@ namespace Alrinor.S2.TS.BusinessLogic {
     public byte DriveMode {
       get {
         // Every read of DriveMode recomputes the bulb self timer flag. It is true only when the
-        // raw drive byte is 2 or 3 and the shutter time reads as "B".
+        // raw drive byte is 2 or 3 and bulb ("B") is selected, which the ShutterTime setter stores
+        // as exposure mode 4.
         if (Convert.ToInt32(this.rawSettings[0x1]) == 2 || Convert.ToInt32(this.rawSettings[0x1]) == 3) {
-          if (this.ShutterTime.ToString().Equals("B", StringComparison.InvariantCultureIgnoreCase)) {
+          if (this.ExposureMode == 4) {
             this.bulbSelftimerMode = true;
           }
           else {
@@ -518,9 +519,13 @@ namespace Alrinor.S2.TS.BusinessLogic {
         return (BitConverter.ToInt16(this.rawSettings, 0x52));
       }
       set {
-        // Written on every call, with no comparison and no change message.
-        byte[] temp3 = BitConverter.GetBytes(value);
-        temp3.CopyTo(this.rawSettings, 0x52);
+        if (BitConverter.ToInt16(this.rawSettings, 0x52) != value) {
+          byte[] temp3 = BitConverter.GetBytes(value);
+          temp3.CopyTo(this.rawSettings, 0x52);
+          if (this.SendSettingChangedMessage != null) {
+            this.SendSettingChangedMessage.Invoke();
+          }
+        }
       }
     }
 
@@ -735,10 +740,10 @@ namespace Alrinor.S2.TS.BusinessLogic {
         // +95 byte progVersMinor,
         // +96 byte progVersPatch
         this.rawSettings[0x5E] = (byte)value.Major;
-        // Components are truncated to a byte. A version built from three parts has Revision -1,
-        // which is stored as 255.
+        // Components are truncated to a byte. A version built from two parts has Build -1, which
+        // is stored as 255.
         this.rawSettings[0x5F] = (byte)value.Minor;
-        this.rawSettings[0x60] = (byte)value.Revision;
+        this.rawSettings[0x60] = (byte)value.Build;
       }
     }
 
@@ -939,23 +944,29 @@ namespace Alrinor.S2.TS.BusinessLogic {
     /// </summary>
     /// <param name="newSettings">A byte array representing the new settings</param>
     public void ChangeRawSettings(byte[] newSettings) {
-      // Aperture and shutter are read from the old array before it is replaced, then written into
-      // the new one through their setters.
-      double ap = this.Aperture;
-      Int16 shtr = this.ShutterTime;
+      // Aperture and shutter are read from the old array before it is replaced, turned from camera
+      // codes back into the values their setters take, then written into the new one through
+      // those setters.
+      double ap = this.cameraValueConverter.ApertureConverter.FirstOrDefault(a => a.Value == this.Aperture).Key;
+      string shtr = this.cameraValueConverter.ShutterTimeManualControlConverter.FirstOrDefault(t => t.Value == this.ShutterTime).Key;
       this.rawSettings = newSettings;
       // Each setter compares against the new array and sends a change message only if it differs,
-      // so one call can send several messages. A zero aperture is ignored by the setter and leaves
-      // the new array's value.
+      // so one call can send several messages. An unknown aperture code gives zero, which the
+      // setter ignores; an unknown shutter code, or one whose label is not a whole number such as
+      // "1s", is not written. Either way the new array's value stays.
       this.Aperture = ap;
-      this.ShutterTime = shtr;
+      short shutterLabel;
+      if (short.TryParse(shtr, out shutterLabel)) {
+        this.ShutterTime = shutterLabel;
+      }
       // Forces StorageType 2, which makes IsCamAvailable true, and AutoPowerOff 0, which makes
       // IsAutoPowerModeOff true, regardless of the incoming bytes.
       this.StorageType = 2;
       this.AutoPowerOff = 0;
-      // The delegate is called here without a null check, so this method needs an instance created
-      // with a change delegate; otherwise it throws NullReferenceException.
-      this.SendSettingChangedMessage();
+      // Without a change delegate, only the bytes change.
+      if (this.SendSettingChangedMessage != null) {
+        this.SendSettingChangedMessage();
+      }
     }
 
     /// <summary>

@@ -54,8 +54,13 @@ namespace Alrinor.S2.TS.BusinessLogic
 
             set
             {
+                // Zero, which the getter gives for an unknown code, is ignored and leaves the stored
+                // code as it is.
+                if ( value == 0 )
+                    return;
+
                 // Rounded to one decimal to match the dictionary keys, e.g. 5.6000001 becomes 5.6;
-                // a value with no key throws KeyNotFoundException.
+                // any other value with no key throws KeyNotFoundException.
                 byte[] data = BitConverter.GetBytes( (Int16)cameraValueConverter.ApertureConverter[Math.Round(value,1)] );
                 data.CopyTo( rawParameters, 70 );
             }
@@ -180,6 +185,10 @@ namespace Alrinor.S2.TS.BusinessLogic
 
             set
             {
+                // Zero is ignored, as for CloseApertureValue.
+                if ( value == 0 )
+                    return;
+
                 byte[] data = BitConverter.GetBytes( (Int16)cameraValueConverter.ApertureConverter[Math.Round( value, 1 )] );
                 data.CopyTo( rawParameters, 68 );
             }
