@@ -165,7 +165,7 @@ namespace AlrinorTetherServer
                         SocketServer.closeConnection();
 
                         // reopen the socket
-                        SocketServer.listenWithBacklog(5); // backlog is 5 connectors
+                        SocketServer.listenWithBacklog(SOCK_CONNECTION_BACKLOG);
 
                         // wait for next connection
                         SocketServer.waitForConnection(5000);  // wait 5 seconds
@@ -188,8 +188,8 @@ namespace AlrinorTetherServer
                             if (messageData != null)
                             {
                                 // extract message parameters
-                                AgCLRElementType id = messageData.getElementType();
-                                if (id == AgCLRElementType.TABLE)
+                                AgCLRElementType elementType = messageData.getElementType();
+                                if (elementType == AgCLRElementType.TABLE)
                                 { // should be a dictionary type
                                     AgCLRTE elem = messageData.elementForKey("messageId");
                                     if (elem != null)

@@ -56,7 +56,7 @@ namespace IxteLor
         {
             switch (m.Msg)
             {
-                case (int)DeviceManager.WM_DEVICECHANGE:
+                case DeviceManager.WM_DEVICECHANGE:
                 {
                     // WM_DEVICECHANGE message. collect info for current device-list contents
                     _deviceManager.HandleDeviceConnectMessage();
@@ -97,9 +97,9 @@ namespace IxteLor
                         AlrinorTetherError result = _deviceManager.ConnectCamera(deviceId, ref _connectedCamera);
                         if (result == AlrinorTetherError.SUCCESS)
                         {
-                            AgCLRTE tableValue1 = new AgCLRTE();
-                            tableValue1.setAsNil();
-                            _tetherServer.SendMessageToClient(messageId, "ok", tableValue1);
+                            AgCLRTE nilValue = new AgCLRTE();
+                            nilValue.setAsNil();
+                            _tetherServer.SendMessageToClient(messageId, "ok", nilValue);
 
                             _connectedCamera.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(cameraPropertyChanged);
                             _connectedCamera.NotifyHandler += new NotifyHandlerDelegate(cameraNotifyCallback);
@@ -127,9 +127,9 @@ namespace IxteLor
                 }
                 if (result)
                 {
-                    AgCLRTE tableValue1 = new AgCLRTE();
-                    tableValue1.setAsNil();
-                    _tetherServer.SendMessageToClient(messageId, "ok", tableValue1);
+                    AgCLRTE nilValue = new AgCLRTE();
+                    nilValue.setAsNil();
+                    _tetherServer.SendMessageToClient(messageId, "ok", nilValue);
                 }
                 else
                 {
