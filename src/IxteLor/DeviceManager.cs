@@ -200,8 +200,6 @@ namespace IxteLor
                 AgCLRTE settingsDictionary = new AgCLRTE();
                 settingsDictionary.setAsTable();
 
-                Alrinor.S2.TS.BusinessLogic.CamSettings camSetting = _connectedCamera.CamSettings;
-
                 return settingsDictionary;
             }
             // Returns null when no camera is connected.

@@ -112,7 +112,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
     /// </summary>
     public double Aperture {
       get {
-        return (double)BitConverter.ToInt16(this.rawSettings, 0x48);
+        return BitConverter.ToInt16(this.rawSettings, 0x48);
       }
       set {
         // Zero is ignored and leaves the stored aperture as it is.
@@ -123,7 +123,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
         // The value is rounded to one decimal before lookup, so 5.63 looks up 5.6. The getter
         // returns the stored camera code at 0x48, not the value passed here.
         byte[] newAperture = BitConverter.GetBytes(this.cameraValueConverter.ApertureConverter[Math.Round(value, 1)]);
-        if (BitConverter.ToInt16(this.rawSettings, 0x48) != Convert.ToInt16(this.cameraValueConverter.ApertureConverter[Math.Round(value, 1)])) {
+        if (BitConverter.ToInt16(this.rawSettings, 0x48) != this.cameraValueConverter.ApertureConverter[Math.Round(value, 1)]) {
           newAperture.CopyTo(this.rawSettings, 0x48);
           if (this.SendSettingChangedMessage != null) {
             this.SendSettingChangedMessage();
@@ -159,7 +159,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
     /// </summary>
     public int BatteryBodyStatus {
       get {
-        return Convert.ToInt32(this.rawSettings[0x42]);
+        return this.rawSettings[0x42];
       }
       set {
         if (this.rawSettings[0x42] != (byte)value) {
@@ -196,7 +196,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
     /// </summary>
     public byte BatteryHandGripStatus {
       get {
-        int batteryHandGripStatusValue = Convert.ToInt32(this.rawSettings[0x43]);
+        int batteryHandGripStatusValue = this.rawSettings[0x43];
         // Raw 255 is mapped to level 8 before the percentage thresholds are checked.
         if (batteryHandGripStatusValue == 255) {
           return 8;
@@ -253,7 +253,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
     /// </summary>
     public byte BatterySource {
       get {
-        int batteryCountValue = Convert.ToInt32(this.rawSettings[0x41]);
+        int batteryCountValue = this.rawSettings[0x41];
         // Derived from the battery count at 0x41: a count of 1 gives 0, and counts of 0 or 2 give
         // 1.
         return (batteryCountValue == 1) ? (byte)0 : (byte)1;
@@ -319,7 +319,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
       get {
         // Combobox index is the raw count minus one, clamped at zero. Raw 3 gives 2, and raw 1 and
         // raw 0 both give 0.
-        return (Convert.ToByte(Math.Max(Convert.ToInt16(this.rawSettings[0x5]) - 1, 0)));
+        return (Convert.ToByte(Math.Max(this.rawSettings[0x5] - 1, 0)));
       }
       set {
         if (this.rawSettings[0x5] != value + 1) {
@@ -371,7 +371,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
         // Every read of DriveMode recomputes the bulb self timer flag. It is true only when the
         // raw drive byte is 2 or 3 and bulb ("B") is selected, which the ShutterTime setter stores
         // as exposure mode 4.
-        if (Convert.ToInt32(this.rawSettings[0x1]) == 2 || Convert.ToInt32(this.rawSettings[0x1]) == 3) {
+        if (this.rawSettings[0x1] == 2 || this.rawSettings[0x1] == 3) {
           if (this.ExposureMode == 4) {
             this.bulbSelftimerMode = true;
           }
@@ -401,7 +401,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
         // DriveMode.
         if (value != 4 && this.rawSettings[0x1] != value) {
           this.rawSettings[0x1] = value;
-          this.rawSettings[0x5] = Convert.ToByte(0);
+          this.rawSettings[0x5] = 0;
 
           if (this.SendSettingChangedMessage != null) {
             this.SendSettingChangedMessage.Invoke();
@@ -409,14 +409,14 @@ namespace Alrinor.S2.TS.BusinessLogic {
           OnPropertyChanged(new PropertyChangedEventArgs("BracketingImageText"));
         }
         else if (value != 4) {
-          this.BracketingImageNumbers = Convert.ToByte(0);
+          this.BracketingImageNumbers = 0;
           OnPropertyChanged(new PropertyChangedEventArgs("BracketingImageText"));
         }
         else if (value == 4) {
           // Selecting 4 stores drive byte 0 without its own message. The message comes from
           // BracketingImageNumbers, and only if the count was not already 1.
           this.rawSettings[0x1] = 0;
-          this.BracketingImageNumbers = Convert.ToByte(1);
+          this.BracketingImageNumbers = 1;
           OnPropertyChanged(new PropertyChangedEventArgs("BracketingImageText"));
         }
       }
@@ -520,8 +520,8 @@ namespace Alrinor.S2.TS.BusinessLogic {
       }
       set {
         if (BitConverter.ToInt16(this.rawSettings, 0x52) != value) {
-          byte[] temp3 = BitConverter.GetBytes(value);
-          temp3.CopyTo(this.rawSettings, 0x52);
+          byte[] newFlashCompensation = BitConverter.GetBytes(value);
+          newFlashCompensation.CopyTo(this.rawSettings, 0x52);
           if (this.SendSettingChangedMessage != null) {
             this.SendSettingChangedMessage.Invoke();
           }
@@ -562,7 +562,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
       }
       set {
         byte[] newFocusDistance = BitConverter.GetBytes(value);
-        if (BitConverter.ToUInt32(this.rawSettings, 0x4C) != Convert.ToUInt32(value)) {
+        if (BitConverter.ToUInt32(this.rawSettings, 0x4C) != value) {
           newFocusDistance.CopyTo(this.rawSettings, 0x4C);
           if (this.SendSettingChangedMessage != null) {
             this.SendSettingChangedMessage.Invoke();
@@ -825,7 +825,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
         if (Convert.ToString(value) != "B") {
           // The converter is keyed by the decimal string of the value, so 125 looks up "125".
           byte[] newShutterTime = BitConverter.GetBytes(this.cameraValueConverter.ShutterTimeManualControlConverter[Convert.ToString(value)]);
-          if (BitConverter.ToInt16(this.rawSettings, 0x4a) != Convert.ToInt16(this.cameraValueConverter.ShutterTimeManualControlConverter[Convert.ToString(value)])) {
+          if (BitConverter.ToInt16(this.rawSettings, 0x4a) != this.cameraValueConverter.ShutterTimeManualControlConverter[Convert.ToString(value)]) {
             // In exposure mode 4 the new time is stored silently. Switching ExposureMode from 4 to
             // 0 sends the single change message through that setter.
             if (this.ExposureMode == 4) {
@@ -842,7 +842,7 @@ namespace Alrinor.S2.TS.BusinessLogic {
         }
         else {
           // Camera is not in self timer mode
-          if (Convert.ToInt32(this.DriveMode) != 2 && Convert.ToInt32(this.DriveMode) != 3) {
+          if (this.DriveMode != 2 && this.DriveMode != 3) {
             // Drive modes 2 and 3 leave the exposure mode unchanged.
             this.ExposureMode = 4;
           }
@@ -947,17 +947,17 @@ namespace Alrinor.S2.TS.BusinessLogic {
       // Aperture and shutter are read from the old array before it is replaced, turned from camera
       // codes back into the values their setters take, then written into the new one through
       // those setters.
-      double ap = this.cameraValueConverter.ApertureConverter.FirstOrDefault(a => a.Value == this.Aperture).Key;
-      string shtr = this.cameraValueConverter.ShutterTimeManualControlConverter.FirstOrDefault(t => t.Value == this.ShutterTime).Key;
+      double aperture = this.cameraValueConverter.ApertureConverter.FirstOrDefault(a => a.Value == this.Aperture).Key;
+      string shutterLabel = this.cameraValueConverter.ShutterTimeManualControlConverter.FirstOrDefault(t => t.Value == this.ShutterTime).Key;
       this.rawSettings = newSettings;
       // Each setter compares against the new array and sends a change message only if it differs,
       // so one call can send several messages. An unknown aperture code gives zero, which the
       // setter ignores; an unknown shutter code, or one whose label is not a whole number such as
       // "1s", is not written. Either way the new array's value stays.
-      this.Aperture = ap;
-      short shutterLabel;
-      if (short.TryParse(shtr, out shutterLabel)) {
-        this.ShutterTime = shutterLabel;
+      this.Aperture = aperture;
+      short shutterTime;
+      if (short.TryParse(shutterLabel, out shutterTime)) {
+        this.ShutterTime = shutterTime;
       }
       // Forces StorageType 2, which makes IsCamAvailable true, and AutoPowerOff 0, which makes
       // IsAutoPowerModeOff true, regardless of the incoming bytes.

@@ -79,8 +79,7 @@ namespace Alrinor.S2.TS.BusinessLogic
 		{
 			// The number is zero-padded to five digits, e.g. "IMG" and 42 give "IMG00042"; numbers
 			// above 99999 are not cut.
-			String 	newPictureExampleFileName = PictureNewFileName + PictureNumber.ToString ().PadLeft (5, '0');
-			PictureExampleFileName = newPictureExampleFileName;
+			PictureExampleFileName = PictureNewFileName + PictureNumber.ToString ().PadLeft (5, '0');
 
 		}
 

@@ -61,7 +61,7 @@ namespace Alrinor.S2.TS.BusinessLogic
 
                 // Rounded to one decimal to match the dictionary keys, e.g. 5.6000001 becomes 5.6;
                 // any other value with no key throws KeyNotFoundException.
-                byte[] data = BitConverter.GetBytes( (Int16)cameraValueConverter.ApertureConverter[Math.Round(value,1)] );
+                byte[] data = BitConverter.GetBytes( cameraValueConverter.ApertureConverter[Math.Round(value,1)] );
                 data.CopyTo( rawParameters, 70 );
             }
         }
@@ -102,15 +102,15 @@ namespace Alrinor.S2.TS.BusinessLogic
         {
             get 
             {
-                UInt32 tempMax = (UInt32)BitConverter.ToUInt32( rawParameters, 81 );
-                UInt32 tempMin = (UInt32)BitConverter.ToUInt32( rawParameters, 77 );
+                UInt32 tempMax = BitConverter.ToUInt32( rawParameters, 81 );
+                UInt32 tempMin = BitConverter.ToUInt32( rawParameters, 77 );
 
                 // A max below min is reported as UInt32.MaxValue, e.g. min 500 and max 200 give
                 // 4294967295.
                 if ( tempMax >= tempMin )
                     return tempMax;
                 else
-                    return Convert.ToUInt32( UInt32.MaxValue );
+                    return UInt32.MaxValue;
             }
 
             set 
@@ -166,7 +166,7 @@ namespace Alrinor.S2.TS.BusinessLogic
             { 
                 // The value must have at least 60 characters; exactly 60 are written starting at
                 // offset 1.
-                Convert.ToByte( Encoding.ASCII.GetBytes( value, 0, 60, rawParameters, 1 ) );
+                Encoding.ASCII.GetBytes( value, 0, 60, rawParameters, 1 );
             }
         }
 
@@ -189,7 +189,7 @@ namespace Alrinor.S2.TS.BusinessLogic
                 if ( value == 0 )
                     return;
 
-                byte[] data = BitConverter.GetBytes( (Int16)cameraValueConverter.ApertureConverter[Math.Round( value, 1 )] );
+                byte[] data = BitConverter.GetBytes( cameraValueConverter.ApertureConverter[Math.Round( value, 1 )] );
                 data.CopyTo( rawParameters, 68 );
             }
         }
